@@ -154,7 +154,7 @@ namespace Ixlevik.DBPL.Persistence
 					throw new InvalidOperationException(Common.Constants.NotInitialized);
 				}
 
-				ICatalogFactory catalogFactory = (ICatalogFactory)catalogs[this.configuration.GetProperty("hibernate.dialect")];
+				ICatalogFactory catalogFactory = (ICatalogFactory)catalogs[this.configuration.GetProperty("dialect")];
 				if (catalogFactory == null) 
 				{
 					throw new InvalidOperationException(Constants.ImproperConfiguration);

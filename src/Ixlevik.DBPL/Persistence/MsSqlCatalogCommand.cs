@@ -63,7 +63,7 @@ namespace Ixlevik.DBPL.Persistence
 					str = string.Format(databaseAttachScriptTemplate, QuoteLiteral(databaseName), QuoteLiteral(path));
 					try 
 					{
-						ExecuteQuery(GetGeneralConnectionString(this.configuration.GetProperty("hibernate.connection.connection_string")), str);
+						ExecuteQuery(GetGeneralConnectionString(this.configuration.GetProperty("connection.connection_string")), str);
 						return;
 					}
 					catch (Exception) 
@@ -80,7 +80,7 @@ namespace Ixlevik.DBPL.Persistence
 
 			//创建数据库
 			str = string.Format(databaseCreationScriptTemplate, QuoteLiteral(databaseName), QuoteLiteral(path), QuoteIdentifier(databaseName));
-			ExecuteQuery(GetGeneralConnectionString(this.configuration.GetProperty("hibernate.connection.connection_string")), str);
+			ExecuteQuery(GetGeneralConnectionString(this.configuration.GetProperty("connection.connection_string")), str);
 		}
 
 		private const string databaseAttachScriptTemplate = @"sp_attach_db N'{0}', N'{1}\{0}_Data.MDF', N'{1}\{0}_Log.LDF'";
@@ -91,7 +91,7 @@ namespace Ixlevik.DBPL.Persistence
 		/// <param name="statement">statement</param>
 		public void ExecuteNonQuery(string statement)
 		{
-			ExecuteQuery(this.configuration.GetProperty("hibernate.connection.connection_string"), statement);
+			ExecuteQuery(this.configuration.GetProperty("connection.connection_string"), statement);
 		}
 
 		/// <summary>
@@ -179,7 +179,7 @@ namespace Ixlevik.DBPL.Persistence
 
 			try 
 			{
-				conn = new SqlConnection(GetGeneralConnectionString(this.configuration.GetProperty("hibernate.connection.connection_string")));
+				conn = new SqlConnection(GetGeneralConnectionString(this.configuration.GetProperty("connection.connection_string")));
 				SqlCommand command = GetSqlCommand(conn, sql);
 				command.Parameters.AddWithValue("@databaseName", (object)databaseName ?? string.Empty);
 			
