@@ -175,9 +175,9 @@ namespace Ixlevik.DBPL.Persistence
 				Trace.WriteLine(e.ToString());
 				Rollback();
 				
-				if (e.GetType()==typeof(StaleObjectStateException))
+				if (e.GetType()==typeof(NHibernate.StaleObjectStateException))
 				{
-					StaleObjectStateException sosException=(StaleObjectStateException)e;
+					NHibernate.StaleObjectStateException sosException=(NHibernate.StaleObjectStateException)e;
 					throw new StaleObjectStateException(sosException.Message,e);
 				}
 
@@ -301,7 +301,7 @@ namespace Ixlevik.DBPL.Persistence
 				session = GetSession(true);
 				query = GetQuery(i_type, session, i_filter, true);
 				
-				count = (int)query.UniqueResult();
+				count = Convert.ToInt32(query.UniqueResult());
 				CloseOkSession(session);
 			}
 			catch (Exception ex)
@@ -351,7 +351,7 @@ namespace Ixlevik.DBPL.Persistence
 				if (!NHibernate.NHibernateUtil.IsInitialized(i_collection))
 				{
 					query = session.CreateFilter(i_collection, filter);
-					count = (int)query.UniqueResult();
+					count = Convert.ToInt32(query.UniqueResult());
 				}
 				else 
 				{
@@ -490,13 +490,13 @@ namespace Ixlevik.DBPL.Persistence
 		{
 			NHibernate.Mapping.PersistentClass mapping = config.GetClassMapping(i_obj.GetType());
 
-			foreach (NHibernate.Mapping.Property property in mapping.PropertyCollection)
+			foreach (NHibernate.Mapping.Property property in mapping.PropertyIterator)
 			{
 				//Only check for string properties.
 				if (property.Type.GetType() == typeof(NHibernate.Type.StringType))
 				{
 					// Only the first mapped column is checked
-					IEnumerator columns = ((IEnumerable)property.ColumnCollection).GetEnumerator();
+					IEnumerator columns = ((IEnumerable)property.ColumnIterator).GetEnumerator();
 					if (columns.MoveNext())
 					{
 						NHibernate.Mapping.Column column = (NHibernate.Mapping.Column)columns.Current;
@@ -550,7 +550,7 @@ namespace Ixlevik.DBPL.Persistence
 
 		private void CloseOkSession(ISession i_session)
 		{
-			if (i_session.Transaction == null)
+			if (i_session.GetCurrentTransaction() == null)
 			{
 				i_session.Close();
 			}
@@ -563,7 +563,7 @@ namespace Ixlevik.DBPL.Persistence
 				return;
 			}
 
-			if (i_session.Transaction == null)
+			if (i_session.GetCurrentTransaction() == null)
 			{
 				i_session.Close();
 			}
