@@ -299,7 +299,7 @@ namespace Ixlevik.DBPL.Stubs.SqlServer
 			{
 				connection.Open();
 				SqliteCommand command = connection.CreateCommand();
-				if (file != m_master && File.Exists(m_master))
+				if (file != m_master)
 				{
 					command.CommandText = "attach database @master as master";
 					command.Parameters.AddWithValue("@master", m_master);
