@@ -270,7 +270,7 @@ namespace Ixlevik.DBPL.Stubs.SqlServer
 					throw new InvalidOperationException(string.Format("Cannot open database \"{0}\" requested by the login.", database));
 				}
 			}
-			return Run(file, statement.Replace("master..sysdatabases", "master.sysdatabases"), parameters);
+			return Run(file, statement, parameters);
 		}
 
 		private static string LocalPath(string quoted)
@@ -306,12 +306,8 @@ namespace Ixlevik.DBPL.Stubs.SqlServer
 					command.ExecuteNonQuery();
 					command.Parameters.Clear();
 				}
-				else
-				{
-					statement = statement.Replace("master.sysdatabases", "sysdatabases");
-				}
 
-				command.CommandText = statement;
+				command.CommandText = statement.Replace("master..sysdatabases", file == m_master ? "sysdatabases" : "master.sysdatabases");
 				foreach (KeyValuePair<string, object> parameter in parameters ?? new Dictionary<string, object>())
 				{
 					command.Parameters.AddWithValue(parameter.Key, parameter.Value ?? DBNull.Value);
