@@ -180,7 +180,7 @@ namespace Ixlevik.DBPL.Tests
 		public void LoadList_AllPageOrFiltered_AndGetValue()
 		{
 			string title = Unique();
-			Document doc = Saved(title);
+			Saved(title);
 			Saved(title);
 			Saved(title);
 
@@ -189,9 +189,6 @@ namespace Ixlevik.DBPL.Tests
 			Assert.Equal(2, m_sm.LoadList(typeof(Document), 2, 1, ByTitle(title)).Count);
 			Assert.Single(m_sm.LoadList(typeof(Document), 2, 2, ByTitle(title)));
 
-			m_sm.BeginTransaction();
-			m_sm.Delete(typeof(Document), doc.Id);
-			m_sm.Commit();
 			string single = Unique();
 			Assert.Equal(Saved(single).Id, ((Document)m_sm.GetValue(ByTitle(single))).Id);
 		}
