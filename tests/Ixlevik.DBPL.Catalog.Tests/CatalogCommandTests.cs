@@ -33,7 +33,7 @@ namespace Ixlevik.DBPL.Catalog.Tests
 			string file = Path.Combine(m_folder, "hibernate.cfg.xml");
 			File.WriteAllText(file, "<hibernate-configuration xmlns=\"urn:nhibernate-configuration-2.2\"><session-factory>" +
 				"<property name=\"dialect\">NHibernate.Dialect.MsSql2000Dialect</property>" +
-				"<property name=\"connection.connection_string\">Server=localhost," + m_port + ";database=" + Database + ";User Id=sa;Password=sa</property>" +
+				"<property name=\"connection.connection_string\">Server=localhost," + m_port + "; Database=" + Database + ";User Id=sa;Password=sa</property>" +
 				"<property name=\"hbm2ddl.keywords\">none</property>" +
 				"</session-factory></hibernate-configuration>");
 			DbPersistenceManager.Instance.Init(file);

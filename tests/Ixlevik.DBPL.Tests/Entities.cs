@@ -22,4 +22,20 @@ namespace Ixlevik.DBPL.Tests
 	{
 		public string Text { get; set; }
 	}
+
+	/// <summary>
+	/// find filter by title, ordered by version number in the filter's direction
+	/// </summary>
+	public class OrderedFindFilter : FindFilter
+	{
+		public OrderedFindFilter(string title) : base(typeof(Document), new FilterParameter[] { new FilterParameter("Title", title, true) })
+		{
+			orderByColumn = "versionNo";
+		}
+
+		public override string SQLCommand(bool isCount)
+		{
+			return base.SQLCommand(isCount) + getOrderByClause("obj");
+		}
+	}
 }

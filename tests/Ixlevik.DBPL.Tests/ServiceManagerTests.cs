@@ -191,6 +191,13 @@ namespace Ixlevik.DBPL.Tests
 
 			string single = Unique();
 			Assert.Equal(Saved(single).Id, ((Document)m_sm.GetValue(ByTitle(single))).Id);
+
+			Saved(single, 0, 2);
+			OrderedFindFilter ordered = new OrderedFindFilter(single);
+			Assert.Equal("versionNo", ordered.orderByColumn);
+			Assert.Equal(2, ((Document)m_sm.LoadList(typeof(Document), 0, 0, ordered)[0]).versionNo);
+			ordered.orderDirection = OrderDirection.Ascending;
+			Assert.Equal(0, ((Document)m_sm.LoadList(typeof(Document), 0, 0, ordered)[0]).versionNo);
 		}
 
 		[Fact]
@@ -232,9 +239,12 @@ namespace Ixlevik.DBPL.Tests
 		[Fact]
 		public void FindFilter_BuildsWhereClauseAndNeedsColumns()
 		{
-			FindFilter filter = new FindFilter(typeof(Document), new FilterParameter[] { new FilterParameter("Title", "a"), new FilterParameter("branchId", "1") });
+			FindFilter filter = new FindFilter(typeof(Document), new FilterParameter[] { new FilterParameter("Title", "a", true), new FilterParameter("branchId", "1", true) });
 
 			Assert.Equal("select obj from Ixlevik.DBPL.Tests.Document as obj WHERE obj. Title =: Title and obj. branchId =: branchId ", filter.SQLCommand(false));
+			string title = Unique();
+			Saved(title);
+			Assert.Single(m_sm.LoadList(typeof(Document), 0, 0, new FindFilter(typeof(Document), new FilterParameter[] { new FilterParameter("Title", title, true), new FilterParameter("branchId", "1") })));
 			Assert.Throws<ArgumentException>(() => new FindFilter(typeof(Document), new FilterParameter[0]));
 		}
 

@@ -51,7 +51,7 @@ namespace Ixlevik.DBPL.Persistence
 		{
 			get
 			{
-				return string.Empty;
+				return m_orderByColumn;
 			}
 
 			set
@@ -67,7 +67,7 @@ namespace Ixlevik.DBPL.Persistence
 		/// <returns>order by clause</returns>
 		protected string getOrderByClause(string i_objectName)
 		{
-			return " order by " + i_objectName + "." + m_orderByColumn + " ";
+			return " order by " + i_objectName + "." + m_orderByColumn + (m_orderDirection == OrderDirection.Ascending ? " asc " : " desc ");
 		}
 
 		/// <summary>

@@ -52,7 +52,10 @@ namespace Ixlevik.DBPL.Persistence
 			{
 				foreach(FilterParameter parameter in this.Parameters) 
 				{
-					hwLike = hwLike + "and obj." + parameter.Name + "=:" + parameter.Name;
+					if (parameter.IsSet)
+					{
+						hwLike = hwLike + "and obj." + parameter.Name + "=:" + parameter.Name;
+					}
 				}
 
 				sb.Append((string)hwLike);

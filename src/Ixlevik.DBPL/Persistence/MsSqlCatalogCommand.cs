@@ -228,7 +228,7 @@ namespace Ixlevik.DBPL.Persistence
 			{
 				string current = s;
 
-				if (s.StartsWith("database"))
+				if (s.Trim().StartsWith("database", StringComparison.OrdinalIgnoreCase))
 				{
 					current = "database=";
 				}
