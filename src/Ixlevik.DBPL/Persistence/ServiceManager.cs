@@ -120,12 +120,10 @@ namespace Ixlevik.DBPL.Persistence
 		/// </summary>
 		public void BeginTransaction()
 		{
-			object _context = GetThreadContext();
-			if (transactionMap.Contains(_context)) 
+			object threadContext = GetThreadContext();
+			if (transactionMap.Contains(threadContext)) 
 			{
-				((
-					TransactionContext
-					)transactionMap[_context]).Counter ++;
+				((TransactionContext)transactionMap[threadContext]).Counter ++;
 				return;
 			}
 
@@ -134,7 +132,7 @@ namespace Ixlevik.DBPL.Persistence
 			session.BeginTransaction();
 			context.Session = session;
 			context.Counter = 0;
-			transactionMap.Add(_context, context);
+			transactionMap.Add(threadContext, context);
 		}
 
 		/// <summary>
@@ -144,18 +142,16 @@ namespace Ixlevik.DBPL.Persistence
 		{
 			try
 			{
-				object _context = GetThreadContext();
-				if (transactionMap.Contains(_context)) 
+				object threadContext = GetThreadContext();
+				if (transactionMap.Contains(threadContext)) 
 				{
-					TransactionContext context = (
-						TransactionContext
-						)transactionMap[_context];
+					TransactionContext context = (TransactionContext)transactionMap[threadContext];
 					if (context.Counter == 0) 
 					{
 						ISession session = context.Session;
 						session.Transaction.Commit();
 						session.Close();
-						transactionMap.Remove(_context);
+						transactionMap.Remove(threadContext);
 					}
 					else 
 					{
@@ -166,8 +162,7 @@ namespace Ixlevik.DBPL.Persistence
 				} 
 				else 
 				{
-					Exception _e = new Exception("Get the string from hash!");
-					throw _e;
+					throw new Exception("Get the string from hash!");
 				}
 			}
 			catch (Exception e)
@@ -177,8 +172,7 @@ namespace Ixlevik.DBPL.Persistence
 				
 				if (e.GetType()==typeof(NHibernate.StaleObjectStateException))
 				{
-					NHibernate.StaleObjectStateException sosException=(NHibernate.StaleObjectStateException)e;
-					throw new StaleObjectStateException(sosException.Message,e);
+					throw new StaleObjectStateException(e.Message,e);
 				}
 
 				throw;
@@ -190,15 +184,13 @@ namespace Ixlevik.DBPL.Persistence
 		/// </summary>
 		public void Rollback() 
 		{
-			object _context = GetThreadContext();
-			if (transactionMap.Contains(_context)) 
+			object threadContext = GetThreadContext();
+			if (transactionMap.Contains(threadContext)) 
 			{
-				ISession session = ((
-					TransactionContext
-					)transactionMap[_context]).Session;
+				ISession session = ((TransactionContext)transactionMap[threadContext]).Session;
 				session.Transaction.Rollback();
 				session.Close();
-				transactionMap.Remove(_context);
+				transactionMap.Remove(threadContext);
 			}
 		}
 
@@ -496,7 +488,7 @@ namespace Ixlevik.DBPL.Persistence
 				if (property.Type.GetType() == typeof(NHibernate.Type.StringType))
 				{
 					// Only the first mapped column is checked
-					IEnumerator columns = ((IEnumerable)property.ColumnIterator).GetEnumerator();
+					IEnumerator columns = property.ColumnIterator.GetEnumerator();
 					if (columns.MoveNext())
 					{
 						NHibernate.Mapping.Column column = (NHibernate.Mapping.Column)columns.Current;
@@ -528,12 +520,10 @@ namespace Ixlevik.DBPL.Persistence
 		private ISession GetSession(bool i_forLoad)
 		{
 			ISession res;
-			object _context = GetThreadContext();
-			if (transactionMap.Contains(_context)) 
+			object threadContext = GetThreadContext();
+			if (transactionMap.Contains(threadContext)) 
 			{
-				res = ((
-					TransactionContext
-					)transactionMap[_context]).Session;
+				res = ((TransactionContext)transactionMap[threadContext]).Session;
 			} 
 			else if (i_forLoad) 
 			{
@@ -541,8 +531,7 @@ namespace Ixlevik.DBPL.Persistence
 			} 
 			else 
 			{
-				Exception _e = new Exception("Get the string from hash!");
-				throw _e;
+				throw new Exception("Get the string from hash!");
 			}
 
 			return res;
@@ -575,8 +564,7 @@ namespace Ixlevik.DBPL.Persistence
 
 		private object GetThreadContext()
 		{
-			object context = Thread.CurrentThread;
-			return context;
+			return Thread.CurrentThread;
 		}
 
 		private IQuery GetQuery(Type i_type, ISession i_session, Filter i_filter, bool i_isCount) 
