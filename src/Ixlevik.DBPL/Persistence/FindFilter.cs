@@ -34,7 +34,7 @@ namespace Ixlevik.DBPL.Persistence
 		/// </summary>
 		public override string SQLCommand(bool isCount)
 		{
-			HqlWhere hwLike = new HqlWhere();
+			HqlWhere hqlWhere = new HqlWhere();
 			StringBuilder sb = new StringBuilder();
 
 			if (isCount) 
@@ -54,11 +54,11 @@ namespace Ixlevik.DBPL.Persistence
 				{
 					if (parameter.IsSet)
 					{
-						hwLike = hwLike + "and obj." + parameter.Name + "=:" + parameter.Name;
+						hqlWhere = hqlWhere + "and obj." + parameter.Name + "=:" + parameter.Name;
 					}
 				}
 
-				sb.Append((string)hwLike);
+				sb.Append((string)hqlWhere);
 			}
 			
 			return sb.ToString();

@@ -15,8 +15,8 @@ namespace Ixlevik.DBPL.Persistence
 		/// <summary>
 		/// create a database
 		/// </summary>
-		/// <param name="databeseName">database name</param>
-		void CreateDatabase(string databeseName);
+		/// <param name="databaseName">database name</param>
+		void CreateDatabase(string databaseName);
 
 		/// <summary>
 		/// execute data definition (DDL), data manipulation(DML) 

@@ -43,7 +43,7 @@ namespace Ixlevik.DBPL.Persistence
 			string productFolder = "IxAdmin";
 			string ixlevikPath = String.Format("{0}{1}{2}", companyFolder, Path.DirectorySeparatorChar, productFolder);
 			path = Path.Combine(path, ixlevikPath);
-			string str;
+			string script;
 
 			// Check if the directory already exists
 			if (!Directory.Exists(path))
@@ -60,10 +60,10 @@ namespace Ixlevik.DBPL.Persistence
 				if (File.Exists(pathMdf) && File.Exists(pathLdf))
 				{
 					//attach database
-					str = string.Format(databaseAttachScriptTemplate, QuoteLiteral(databaseName), QuoteLiteral(path));
+					script = string.Format(databaseAttachScriptTemplate, QuoteLiteral(databaseName), QuoteLiteral(path));
 					try 
 					{
-						ExecuteQuery(GetGeneralConnectionString(this.configuration.GetProperty("connection.connection_string")), str);
+						ExecuteQuery(GetGeneralConnectionString(this.configuration.GetProperty("connection.connection_string")), script);
 						return;
 					}
 					catch (Exception) 
@@ -79,8 +79,8 @@ namespace Ixlevik.DBPL.Persistence
 			}
 
 			//创建数据库
-			str = string.Format(databaseCreationScriptTemplate, QuoteLiteral(databaseName), QuoteLiteral(path), QuoteIdentifier(databaseName));
-			ExecuteQuery(GetGeneralConnectionString(this.configuration.GetProperty("connection.connection_string")), str);
+			script = string.Format(databaseCreationScriptTemplate, QuoteLiteral(databaseName), QuoteLiteral(path), QuoteIdentifier(databaseName));
+			ExecuteQuery(GetGeneralConnectionString(this.configuration.GetProperty("connection.connection_string")), script);
 		}
 
 		private const string databaseAttachScriptTemplate = @"sp_attach_db N'{0}', N'{1}\{0}_Data.MDF', N'{1}\{0}_Log.LDF'";
