@@ -58,7 +58,7 @@ namespace Ixlevik.DBPL.Persistence
 					}
 				}
 
-				sb.Append((string)hqlWhere);
+				sb.Append(hqlWhere);
 			}
 			
 			return sb.ToString();

@@ -56,9 +56,7 @@ namespace Ixlevik.DBPL.Persistence
 		/// <returns>query string</returns>
 		public override string SQLCommand(bool isCount)
 		{
-			string localSQLCommand = "";	//组合后的sql语句
-
-			localSQLCommand = "SELECT obj from " + m_type.FullName + " as obj WHERE obj.branchId = :branchId";
+			string localSQLCommand = "SELECT obj from " + m_type.FullName + " as obj WHERE obj.branchId = :branchId";	//组合后的sql语句
 
 			if (versionNo != 0)
 			{

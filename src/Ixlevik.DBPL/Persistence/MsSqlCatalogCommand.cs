@@ -174,14 +174,13 @@ namespace Ixlevik.DBPL.Persistence
 		{
 			SqlConnection conn = null; //数据库连接
 
-			string sql = databaseVerificationScriptTemplate;
 			ArrayList res = new ArrayList();
 
 			try 
 			{
 				conn = new SqlConnection(GetGeneralConnectionString(this.configuration.GetProperty("connection.connection_string")));
-				SqlCommand command = GetSqlCommand(conn, sql);
-				command.Parameters.AddWithValue("@databaseName", (object)databaseName ?? string.Empty);
+				SqlCommand command = GetSqlCommand(conn, databaseVerificationScriptTemplate);
+				command.Parameters.AddWithValue("@databaseName", databaseName ?? string.Empty);
 			
 				using (command)
 				{
