@@ -139,7 +139,7 @@ namespace Ixlevik.DBPL.Persistence
 
 			command.Connection = connection;
 			string timeout = this.configuration.GetProperty("command_timeout");
-			int commandTimeout = 32767;
+			int commandTimeout = short.MaxValue;
 			
 			try 
 			{

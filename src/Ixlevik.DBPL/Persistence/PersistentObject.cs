@@ -19,8 +19,8 @@ namespace Ixlevik.DBPL.Persistence
 		protected DateTime dateCreated = DateTime.Now;
 		protected DateTime dateUpdated = DateTime.Now;
 		protected bool isDeleted = false;
-		protected int userCreatedId = -1;
-		protected int userUpdatedId = -1;
+		protected int userCreatedId = InvalidPersistentObjectId;
+		protected int userUpdatedId = InvalidPersistentObjectId;
 
 		[XmlIgnore()]
 		public int Id
