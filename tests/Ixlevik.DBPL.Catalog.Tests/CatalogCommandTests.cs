@@ -61,7 +61,7 @@ namespace Ixlevik.DBPL.Catalog.Tests
 	}
 
 	/// <summary>
-	/// the catalog jobs, through DbPersistenceManager.Instance.CatalogCommand against the stand-in
+	/// the catalog commands, through DbPersistenceManager.Instance.CatalogCommand against the stand-in
 	/// </summary>
 	public class CatalogCommandTests : IClassFixture<CatalogFixture>
 	{

@@ -30,7 +30,7 @@ namespace Ixlevik.DBPL.Tests
 	}
 
 	/// <summary>
-	/// the persistence jobs, through DbPersistenceManager.Instance.ServiceManager
+	/// the persistence operations, through DbPersistenceManager.Instance.ServiceManager
 	/// </summary>
 	[Collection("db")]
 	public class ServiceManagerTests
